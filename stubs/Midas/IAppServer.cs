@@ -1,0 +1,18 @@
+// Stand-in for the interop interface IAppServer of Borland's MIDAS type library (midas.dll), which
+// no package registry serves. It holds the seven AS_* members as KGnMgMen implements them, so that
+// the library compiles; the real interop assembly takes its place where the COM client is installed.
+namespace Midas
+{
+    using System;
+
+    public interface IAppServer
+    {
+        object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);
+        object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData);
+        object AS_DataRequest(string ProviderName, object Data);
+        object AS_GetProviderNames();
+        object AS_GetParams(string ProviderName, ref object OwnerData);
+        object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData);
+        void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData);
+    }
+}
