@@ -42,11 +42,8 @@ namespace KGnMgMenBD.ServiceReference {
         [global::System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_DataRequest(string ProviderName, object[] Data);
 
-        /// <summary>
-        /// This operation has no known-type declaration, so an array inside its object result
-        /// depends on serializer defaults.
-        /// </summary>
         [global::System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKGnMgMenWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKGnMgMenWCF/AS_GetProviderNamesResponse")]
+        [global::System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
 
         [global::System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKGnMgMenWCF/AS_GetParams", ReplyAction="http://kactus/IKGnMgMenWCF/AS_GetParamsResponse")]
