@@ -122,8 +122,7 @@ namespace AppServer
             {
                 try
                 {
-                    string values = string.Join(", ", Enumerable.Range(1, row.Length).Select(i => "@p" + i));
-                    Query("INSERT OR REPLACE INTO " + Quote(ProviderName) + " VALUES (" + values + ")", row);
+                    Query("INSERT OR REPLACE INTO " + Quote(ProviderName) + " VALUES (" + Placeholders(row.Length) + ")", row);
                 }
                 catch (SqliteException ex)
                 {
@@ -148,8 +147,7 @@ namespace AppServer
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
             LoggedIn();
-            string keys = string.Join(", ", Enumerable.Range(1, Data.Length).Select(i => "@p" + i));
-            return Query("SELECT * FROM " + Quote(ProviderName) + " WHERE " + Quote((string)Columns(ProviderName)[0]) + " IN (" + keys + ")", Data);
+            return Query("SELECT * FROM " + Quote(ProviderName) + " WHERE " + Quote((string)Columns(ProviderName)[0]) + " IN (" + Placeholders(Data.Length) + ")", Data);
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
@@ -175,6 +173,14 @@ namespace AppServer
         private static string Quote(string name)
         {
             return "\"" + name.Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>
+        /// "@p1, @p2, ..." for count values, the names that Query gives them.
+        /// </summary>
+        private static string Placeholders(int count)
+        {
+            return string.Join(", ", Enumerable.Range(1, count).Select(i => "@p" + i));
         }
 
         /// <summary>
