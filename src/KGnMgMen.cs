@@ -61,11 +61,10 @@ namespace KGnMgMenBD
             }
             catch (TimeoutException exc)
             {
-                // Timeouts get the same reconnect and retry here. Most other members turn a
-                // timeout into a COMException instead.
+                // Timeouts reconnect but are not retried, because the server may already have
+                // applied the delta.
                 InicializaServer();
-                object ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return (ret == null) ? DBNull.Value : ret;
+                throw new COMException(exc.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -467,7 +466,11 @@ namespace KGnMgMenBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call builds a fresh channel, and the previous channel is not closed here.
+            // Each call builds a fresh channel and aborts the previous one.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<IKGnMgMenWCF>(valueA, valueB).Channel;
         }
 
@@ -635,14 +638,10 @@ namespace KGnMgMenBD
             }
             catch (TimeoutException ex)
             {
-                // Like AS_ApplyUpdates, SQL execution retries once after timeouts as well as
-                // communication failures.
+                // Like AS_ApplyUpdates, a timeout reconnects but is not retried, because the server
+                // may already have run the statement.
                 InicializaServer();
-                object[] p = (object[])pDataIN;
-                object[] pvr_DataOUT;
-                int resultado = com.EjecutarSQL(p, out pvr_DataOUT, out pStError);
-                pDataOUT = pvr_DataOUT;
-                return resultado;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

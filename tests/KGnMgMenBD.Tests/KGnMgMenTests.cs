@@ -3,7 +3,9 @@ namespace KGnMgMenBD.Tests
     using System;
     using System.Net;
     using System.Net.Sockets;
+    using System.Reflection;
     using System.Runtime.InteropServices;
+    using System.ServiceModel;
     using AppServer;
     using Xunit;
 
@@ -49,6 +51,16 @@ namespace KGnMgMenBD.Tests
             string error;
             Assert.Equal(0, server.EjecutarSQL(new object[] { sql }, out rows, out error));
             return (object[])rows;
+        }
+
+        /// <summary>
+        /// Gives the client a one-second timeout and makes each insert into SALIDAS outlast it after
+        /// the row is written, so the server commits what the client sees time out.
+        /// </summary>
+        private void SlowInsertsTimeOut()
+        {
+            Sql("CREATE VIEW LENTA AS WITH RECURSIVE c(n) AS (SELECT 1 UNION ALL SELECT n + 1 FROM c WHERE n < 20000000) SELECT COUNT(*) FROM c; CREATE TRIGGER LENTO AFTER INSERT ON SALIDAS BEGIN SELECT * FROM LENTA; END");
+            ((IContextChannel)typeof(KGnMgMen).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server)).OperationTimeout = TimeSpan.FromSeconds(1);
         }
 
         [Fact]
@@ -103,6 +115,11 @@ namespace KGnMgMenBD.Tests
             Assert.Equal(1, errors);
             Assert.Single((object[])result);
             Assert.Equal(new object[] { new object[] { 5L } }, Sql("SELECT COUNT(*) FROM EMPLEADOS"));
+
+            SlowInsertsTimeOut();
+            delta = new object[] { new object[] { "NOMINA", "ADMIN", "hoy" } };
+            Assert.Throws<COMException>(() => server.AS_ApplyUpdates("SALIDAS", delta, 0, out errors, ref ownerData));
+            Assert.Equal(new object[] { new object[] { 1L } }, Sql("SELECT COUNT(*) FROM SALIDAS"));
         }
 
         [Fact]
@@ -138,6 +155,10 @@ namespace KGnMgMenBD.Tests
             Assert.Equal(1, server.EjecutarSQL(new object[] { "SELECT * FROM NADA" }, out rows, out error));
             Assert.Empty((object[])rows);
             Assert.Contains("no such table", error);
+
+            SlowInsertsTimeOut();
+            Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "INSERT INTO SALIDAS VALUES('NOMINA', 'ADMIN', 'hoy')" }, out rows, out error));
+            Assert.Equal(new object[] { new object[] { 1L } }, Sql("SELECT COUNT(*) FROM SALIDAS"));
         }
 
         [Fact]
