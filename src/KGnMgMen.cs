@@ -30,10 +30,10 @@ namespace KGnMgMenBD
         /// </summary>
         object g_data_in, g_data_out;
         /// <summary>
-        /// g_valueA and g_valueB keep the Set_Appserver arguments so the channel can be recreated
-        /// with the same values.
+        /// g_hostAndPort and g_serviceName keep the Set_Appserver arguments so the channel can be
+        /// recreated with the same values.
         /// </summary>
-        string g_Txterror, g_valueA, g_valueB;
+        string g_Txterror, g_hostAndPort, g_serviceName;
 
         //'Retorna datos a la aplicación en Client-server
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -462,16 +462,16 @@ namespace KGnMgMenBD
         #region IAppGateway Members
 
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string hostAndPort, string serviceName)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_hostAndPort = hostAndPort;
+            g_serviceName = serviceName;
             // Each call builds a fresh channel and aborts the previous one.
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<IKGnMgMenWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKGnMgMenWCF>(hostAndPort, serviceName).Channel;
         }
 
 
@@ -480,7 +480,7 @@ namespace KGnMgMenBD
         {
             // Rebuilds the channel, then replays the stored login. If no login has happened yet,
             // g_data_in is null and the replayed login receives a null frame.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_hostAndPort, g_serviceName);
             // A result of 1 is treated as login failure and raises the server's error text. Any
             // other value, including the 0 returned on transport failure, lets the caller retry.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
