@@ -88,9 +88,8 @@ namespace KGnMgMenBD
             }
 
             Object[] p;
-            // The DBNull test is redundant after the check above, but it keeps DBNull out of the
-            // cast. Any value that is not an array, such as "", becomes p[0].
-            if (Params is object[] && !(Params is DBNull))
+            // Any value that is not an array, such as "", becomes p[0].
+            if (Params is object[])
             {
                 p = (object[])Params;
             }
@@ -154,7 +153,7 @@ namespace KGnMgMenBD
 
             try
             {
-                return (Object)(com.AS_DataRequest(ProviderName, p));
+                return com.AS_DataRequest(ProviderName, p);
             }
             catch (FaultException ex)
             {
@@ -167,7 +166,7 @@ namespace KGnMgMenBD
                 InicializaServer();
                 // Reconnect, log in again, then retry once. Timeouts in this method are not
                 // retried.
-                return (Object)(com.AS_DataRequest(ProviderName, p));
+                return com.AS_DataRequest(ProviderName, p);
             }
             catch (TimeoutException ex)
             {
@@ -210,8 +209,7 @@ namespace KGnMgMenBD
         {
             try
             {
-                object a = com.AS_GetParams(ProviderName, ref OwnerData);
-                return a;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException ex)
             {
@@ -529,8 +527,7 @@ namespace KGnMgMenBD
             try
             {
                 object[] p = (object[])pDataIN;
-                int resultado = com.GenerarRMT(p);
-                return resultado;
+                return com.GenerarRMT(p);
             }
             catch (FaultException ex)
             {
