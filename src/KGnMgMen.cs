@@ -234,13 +234,13 @@ namespace KGnMgMenBD
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
-            // Params is assigned on every path that reaches the return, because all other paths
+            // rec is assigned on every path that reaches the return, because all other paths
             // throw.
-            object Params;
+            object rec;
 
             try
             {
-                Params = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                rec = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException ex)
             {
@@ -251,7 +251,7 @@ namespace KGnMgMenBD
             {
                 // Recrear el Servidor Intermedio en caso de que se haya caido o que la red este inestable.
                 InicializaServer();
-                Params = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                rec = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException ex)
             {
@@ -262,7 +262,7 @@ namespace KGnMgMenBD
                 throw new COMException(ex.GetType().FullName + ex.Message);
             }
 
-            return Params;
+            return rec;
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
